@@ -106,7 +106,10 @@ namespace QuickMute.Core.Audio
                     // Atomic write using a temporary file and move
                     string tmpPath = _filePath + ".tmp";
                     File.WriteAllText(tmpPath, json);
-                    File.Move(tmpPath, _filePath, overwrite: true);
+                    if (File.Exists(_filePath))
+                        File.Replace(tmpPath, _filePath, null);
+                    else
+                        File.Move(tmpPath, _filePath);
                 }
                 catch (Exception)
                 {

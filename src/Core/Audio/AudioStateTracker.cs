@@ -431,7 +431,7 @@ namespace QuickMute.Core.Audio
                         float baseline = state.BaselineVolume > 0.15f ? state.BaselineVolume : 1.0f;
                         // Example: baseline 0.80 at 50% gives 0.40. The clamp keeps the ducked
                         // level at 0.02 or above, so a duck never silences.
-                        float duckedVol = Math.Clamp(baseline * duckPercent, 0.02f, 1.0f);
+                        float duckedVol = Math.Min(Math.Max(baseline * duckPercent, 0.02f), 1.0f);
                         
                         // Clears any existing mute first, so the ducked level is audible.
                         _controller.SetMute(target, false);

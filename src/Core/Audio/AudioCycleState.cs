@@ -1,0 +1,9 @@
+namespace QuickMute.Core.Audio
+{
+    public enum AudioCycleState
+    {
+        Normal,
+        Ducked,
+        Muted
+    }
+}
