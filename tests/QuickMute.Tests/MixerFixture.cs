@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
+using System.Threading;
 using QuickMute.Core.Audio;
 using Xunit;
 
@@ -36,6 +37,10 @@ namespace QuickMute.Tests
         {
             var process = Process.Start(new ProcessStartInfo(fileName, arguments) { UseShellExecute = false })!;
             _children.Add(process);
+            // Until the child has started its program, it still carries the test runner's name.
+            var deadline = DateTime.UtcNow.AddSeconds(5);
+            while (Process.GetProcessById(process.Id).ProcessName != fileName && DateTime.UtcNow < deadline)
+                Thread.Sleep(10);
             return process;
         }
 
