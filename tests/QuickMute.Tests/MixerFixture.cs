@@ -19,17 +19,17 @@ namespace QuickMute.Tests
     /// </summary>
     public sealed class MixerFixture : IDisposable
     {
-        private readonly string _dir = Path.Combine(Path.GetTempPath(), "quickmute-test-" + Guid.NewGuid().ToString("N"));
+        public string Folder { get; } = Path.Combine(Path.GetTempPath(), "quickmute-test-" + Guid.NewGuid().ToString("N"));
         private readonly List<Process> _children = new();
         private readonly List<AudioStateTracker> _trackers = new();
 
-        public string MixerPath => Path.Combine(_dir, "mixer.json");
-        public string StatePath => Path.Combine(_dir, "audio_state.json");
+        public string MixerPath => Path.Combine(Folder, "mixer.json");
+        public string StatePath => Path.Combine(Folder, "audio_state.json");
         public ConcurrentQueue<AudioCycleResult> Events { get; } = new();
 
         public MixerFixture()
         {
-            Directory.CreateDirectory(_dir);
+            Directory.CreateDirectory(Folder);
             Environment.SetEnvironmentVariable("AUDIO_MIXER_FILE", MixerPath);
         }
 
@@ -39,7 +39,7 @@ namespace QuickMute.Tests
             _children.Add(process);
             // Until the child has started its program, it still carries the test runner's name.
             var deadline = DateTime.UtcNow.AddSeconds(5);
-            while (Process.GetProcessById(process.Id).ProcessName != fileName && DateTime.UtcNow < deadline)
+            while (Process.GetProcessById(process.Id).ProcessName != Path.GetFileName(fileName) && DateTime.UtcNow < deadline)
                 Thread.Sleep(10);
             return process;
         }
@@ -84,7 +84,7 @@ namespace QuickMute.Tests
                 child.WaitForExit();
             }
             Environment.SetEnvironmentVariable("AUDIO_MIXER_FILE", null);
-            Directory.Delete(_dir, true);
+            Directory.Delete(Folder, true);
         }
     }
 }
