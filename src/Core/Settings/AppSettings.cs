@@ -19,6 +19,10 @@ namespace QuickMute.Core.Settings
         /// </summary>
         public int TimeoutMinutes { get; set; } = 0;
         public List<string> ExcludedProcesses { get; set; } = new();
+        /// <summary>
+        /// The release feed's address; empty until one is set.
+        /// </summary>
+        public string UpdateUrl { get; set; } = string.Empty;
 
         /// <summary>
         /// Reads the settings; a missing or unreadable file gives the defaults.
