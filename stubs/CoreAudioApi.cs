@@ -129,10 +129,8 @@ namespace NAudio.CoreAudioApi
                 string path = FilePath;
                 string tmpPath = path + ".tmp";
                 File.WriteAllText(tmpPath, JsonSerializer.Serialize(mixer, new JsonSerializerOptions { WriteIndented = true }));
-                if (File.Exists(path))
-                    File.Replace(tmpPath, path, null);
-                else
-                    File.Move(tmpPath, path);
+                // A session was read from the file, so it exists.
+                File.Replace(tmpPath, path, null);
             }
         }
     }
