@@ -80,6 +80,13 @@ namespace QuickMute.Tests
             Assert.Contains(_mixer.Events, e => e.StatusMessage == "Unmuted in Mixer");
             Assert.False(tracker.IsProcessMuted(app.ProcessName));
             Assert.Equal("Reduced to 30%", tracker.AdvanceCycle(MixerFixture.Target(app), 0.5f, 3).StatusMessage);
+
+            // An outside mute is kept by the next ticks and reported as muted.
+            _mixer.SetSessions((app, 0.3f, true));
+            tracker.CheckTimeoutsNow();
+            tracker.CheckTimeoutsNow();
+            Assert.Equal((0.3f, true), _mixer.Session(app));
+            Assert.True(tracker.IsProcessMuted(app.ProcessName));
         }
 
         [Fact]

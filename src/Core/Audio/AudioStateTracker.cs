@@ -92,9 +92,11 @@ namespace QuickMute.Core.Audio
             // Normalizing the name keeps lookups matching the keys written by AdvanceCycle.
             string key = Path.GetFileNameWithoutExtension(processName);
             
-            // If there is a pending unrestored snapshot on disk, evaluate its state first.
-            // If the process is active in the live mixer, instantly clear the snapshot and return false (unmuted).
-            if (_storage.UnrestoredProcesses.TryGetValue(key, out float rawBaseline))
+            // If there is a pending unrestored snapshot on disk for a process not tracked in this
+            // run, evaluate its state first. If the process is active in the live mixer, instantly
+            // clear the snapshot and return false (unmuted). A tracked process's snapshot is the
+            // record of its current mute.
+            if (!_trackedProcesses.ContainsKey(key) && _storage.UnrestoredProcesses.TryGetValue(key, out float rawBaseline))
             {
                 // A pending snapshot is only acted on once the process has a live mixer session.
                 // Without one there is nothing to restore yet.
@@ -598,8 +600,8 @@ namespace QuickMute.Core.Audio
 
         public void CheckTimeoutsNow(DateTime? nowOverride = null)
         {
-            // 0. Resolve any on-disk unrestored snapshots (e.g. from a crashed prior QuickMute run) 
-            // into active live sessions safely.
+            // 0. Resolve any on-disk unrestored snapshots of untracked processes (e.g. from a
+            // crashed prior QuickMute run) into active live sessions safely.
             if (!_storage.UnrestoredProcesses.IsEmpty)
             {
                 // Works on a copy, since entries are removed while looping.
@@ -608,6 +610,8 @@ namespace QuickMute.Core.Audio
                 {
                     string snapKey = kvp.Key;
                     float rawBaseline = kvp.Value;
+                    // A tracked process's snapshot records its current mute, kept by the sync below.
+                    if (_trackedProcesses.ContainsKey(snapKey)) continue;
                     
                     var liveSnap = _controller.GetCurrentStateByProcessName(snapKey);
 
