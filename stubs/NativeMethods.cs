@@ -3,7 +3,8 @@
 // state from XQueryKeymap, the window under a point as the root window's child there, and that
 // window's process id from its _NET_WM_PID property, else (Mono's own windows set none) from the
 // X server's record of the client that made it, through libXRes.so.1 (Debian's libxres1). Where
-// there is no display, window or process id, the answer is 0.
+// there is no display, window or process id, the answer is 0. DestroyIcon frees the image that
+// Mono's Bitmap.GetHicon made, through libgdiplus.
 using System;
 using System.Runtime.InteropServices;
 
@@ -102,6 +103,11 @@ namespace QuickMute.Core.Native
                 return 0;
             }
         }
+
+        internal static bool DestroyIcon(IntPtr hIcon) => GdipDisposeImage(hIcon) == 0;
+
+        [DllImport("libgdiplus")]
+        private static extern int GdipDisposeImage(IntPtr image);
 
         [StructLayout(LayoutKind.Sequential)]
         private struct XResClientIdSpec

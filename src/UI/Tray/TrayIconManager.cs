@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.Windows.Forms;
 using QuickMute.Core.Audio;
+using QuickMute.Core.Native;
 
 namespace QuickMute.UI.Tray
 {
@@ -127,7 +128,7 @@ namespace QuickMute.UI.Tray
             }
 
             // The icon comes from a handle, so it stays usable after the bitmap is disposed on
-            // return.
+            // return. The icon does not own that handle: Dispose destroys it.
             return Icon.FromHandle(bmp.GetHicon());
         }
 
@@ -138,7 +139,9 @@ namespace QuickMute.UI.Tray
             _notifyIcon.Dispose();
             _contextMenu.Dispose();
             _appIcon?.Dispose();
+            IntPtr defaultIconHandle = _defaultIcon.Handle;
             _defaultIcon.Dispose();
+            NativeMethods.DestroyIcon(defaultIconHandle);
         }
     }
 }
