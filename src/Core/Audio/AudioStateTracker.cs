@@ -623,15 +623,14 @@ namespace QuickMute.Core.Audio
                         _storage.RemoveUnrestored(snapKey);
                         _trackedProcesses.TryRemove(snapKey, out _);
                         
-                        var resultSnap = new AudioCycleResult
+                        OnAudioStateChanged?.Invoke(new AudioCycleResult
                         {
                             State = AudioCycleState.Normal,
                             TargetVolume = recoveredBaseline,
                             IsMuted = false,
                             ProcessName = snapKey,
                             StatusMessage = "Restored to Normal"
-                        };
-                        OnAudioStateChanged?.Invoke(resultSnap);
+                        });
                     }
                 }
             }
@@ -712,15 +711,14 @@ namespace QuickMute.Core.Audio
                                 _storage.RecordUnrestored(r.Key, restoredVol);
                             }
                             
-                            var resultExited = new AudioCycleResult
+                            OnAudioStateChanged?.Invoke(new AudioCycleResult
                             {
                                 State = AudioCycleState.Normal,
                                 TargetVolume = removedState.BaselineVolume,
                                 IsMuted = false,
                                 ProcessName = removedState.ProcessName,
                                 StatusMessage = "Restored to Normal"
-                            };
-                            OnAudioStateChanged?.Invoke(resultExited);
+                            });
                         }
                         else if (r.IsTimeout)
                         {
@@ -738,15 +736,14 @@ namespace QuickMute.Core.Audio
                             // timed-out Normal entry is dropped silently.
                             if (removedState.CurrentState != AudioCycleState.Normal)
                             {
-                                var resultTimeout = new AudioCycleResult
+                                OnAudioStateChanged?.Invoke(new AudioCycleResult
                                 {
                                     State = AudioCycleState.Normal,
                                     TargetVolume = restoreVol,
                                     IsMuted = false,
                                     ProcessName = removedState.ProcessName,
                                     StatusMessage = "Restored to Normal"
-                                };
-                                OnAudioStateChanged?.Invoke(resultTimeout);
+                                });
                             }
                         }
                     }
